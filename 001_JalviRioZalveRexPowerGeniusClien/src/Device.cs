@@ -610,6 +610,32 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
         }
 
         /// <summary>
+        /// Binary command 0x01 carries the image length (4 bytes, little-endian), then 0x03 frames
+        /// carry the image in 125-byte pieces; each frame must be answered with error code 0.
+        /// </summary>
+        public void Upgrade(byte[] firmware)
+        {
+            lock (Lock)
+            {
+                SendUpgradeFrame(0x01, BitConverter.GetBytes(firmware.Length));
+                for (int offset = 0; offset < firmware.Length; offset += 125)
+                {
+                    var piece = new byte[Math.Min(125, firmware.Length - offset)];
+                    Array.Copy(firmware, offset, piece, 0, piece.Length);
+                    SendUpgradeFrame(0x03, piece);
+                }
+            }
+        }
+
+        private void SendUpgradeFrame(byte cmd, byte[] data)
+        {
+            SendMessage(cmd, data);
+            var rx = ReceiveMessage();
+            if (rx == null || !rx.IsValid)
+                throw new Exception("Upgrade failed: " + (rx == null ? "no reply" : rx.Raw));
+        }
+
+        /// <summary>
         /// An S push may arrive ahead of the reply, so one more line is read; if that read fails,
         /// the push is returned instead.
         /// </summary>

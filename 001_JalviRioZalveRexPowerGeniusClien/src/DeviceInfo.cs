@@ -80,7 +80,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
 
         public Device Create()
         {
-            return null;
+            return new Device(Name, Address, Port);
         }
     }
 }
