@@ -99,7 +99,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             this.txtStatus.Content = Status.Status + "...";
             // Runs only on the first CONNECTED update after the display was hidden, so name,
             // serial and history serial are refreshed once per connection, not on every poll.
-            if (Status.Status == ConnectStatus.CONNECTED && this.deviceDisplay.Visibility == System.Windows.Visibility.Hidden)
+            if (Status.Status == ConnectStatus.Connected && this.deviceDisplay.Visibility == System.Windows.Visibility.Hidden)
             {
                 this.lblTitle.Content = this.CurrentDevice.Name;
                 this.Title = this.CurrentDevice.Name;
@@ -113,10 +113,10 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             }
 
             // Update Visibility:
-            this.deviceDisplay.Visibility = Status.Status == ConnectStatus.CONNECTED ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
+            this.deviceDisplay.Visibility = Status.Status == ConnectStatus.Connected ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
 
             // Allocate Data:
-            if (Status.Status == ConnectStatus.CONNECTED)
+            if (Status.Status == ConnectStatus.Connected)
             {
                 this.deviceDisplay.UpdateStatus(Status);
                 // The device's own version is preferred, and the stored DeviceInfo version is used
@@ -191,7 +191,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             // Setup and config are loaded fresh before the dialog opens, and only while connected.
-            if (this.CurrentDevice.Status.Status == ConnectStatus.CONNECTED)
+            if (this.CurrentDevice.Status.Status == ConnectStatus.Connected)
             {
                 // Always-on-top is dropped while a modal dialog is open so the dialog is not
                 // hidden behind this window, then restored.
@@ -225,7 +225,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
         {
             // Switching on requires a live connection, while switching off does not check the
             // connection state.
-            if (e.ChangedButton == MouseButton.Left && e.ClickCount == 1 && this.CurrentDevice.Status.Status == ConnectStatus.CONNECTED)
+            if (e.ChangedButton == MouseButton.Left && e.ClickCount == 1 && this.CurrentDevice.Status.Status == ConnectStatus.Connected)
                 this.CurrentDevice.SetOperate(true);
         }
         private void Border_MouseDown_1(object sender, MouseButtonEventArgs e)
@@ -294,8 +294,8 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             // Configure, Upgrade firmware). Reordering the items breaks this.
             var mi = cm.Items.OfType<MenuItem>().ToArray();
             mi[0].IsChecked = this.Topmost;
-            mi[1].IsEnabled = CurrentDevice.Status.Status == ConnectStatus.CONNECTED;
-            mi[2].IsEnabled = CurrentDevice.Status.Status == ConnectStatus.CONNECTED;
+            mi[1].IsEnabled = CurrentDevice.Status.Status == ConnectStatus.Connected;
+            mi[2].IsEnabled = CurrentDevice.Status.Status == ConnectStatus.Connected;
         }
 
         // CTRL-ALT-P Short Key Preview RT Dialog

@@ -37,7 +37,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
             foreach (Bands e in Enum.GetValues(typeof(Bands)))
             {
-                var m = new MenuItem { Header = e == Bands.Band_NULL ? "No band" : String.Format("{0}m", (int)e), Tag = e, IsEnabled = e != Bands.Band_NULL};
+                var m = new MenuItem { Header = e == Bands.Band_None ? "No band" : String.Format("{0}m", (int)e), Tag = e, IsEnabled = e != Bands.Band_None};
                 m.Click += bandMenu_Click;
                 this.bandMenu.Items.Add(m);
             }
@@ -54,7 +54,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
             this.Status = status;
 
             bool ptt = false;
-            Bands band = Bands.Band_NULL;
+            Bands band = Bands.Band_None;
             string bias = null;
             string biasMode = null;
             string biasTemp = null;
@@ -82,9 +82,9 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
             this.pttGrid.Background = ptt ? Brushes.Red : COLOR_GRAY;
 
-            this.bandGrid.Background = band != Bands.Band_NULL ? Brushes.Green : COLOR_GRAY;
+            this.bandGrid.Background = band != Bands.Band_None ? Brushes.Green : COLOR_GRAY;
             // Strips the prefix and the "m", so Band_20m would show as "20".
-            this.bandText.Content = band != Bands.Band_NULL ? band.ToString().Replace("Band_", "").Replace("m", "") : "N/A";
+            this.bandText.Content = band != Bands.Band_None ? band.ToString().Replace("Band_", "").Replace("m", "") : "N/A";
 
             // While a bias temperature is reported the block alternates transparent and blue
             // instead of showing the mode colour.

@@ -1,0 +1,83 @@
+using System;
+using System.Globalization;
+using JalviRio.ZalveRex.PowerGenius.Client;
+
+namespace JalviRio.ZalveRex.PowerGenius.Classes
+{
+    /// <summary>
+    /// One line of the history log: what the device window shows at one status update. Power is
+    /// the forward power in dBm and SWR the return loss in dB, as the device reports them.
+    /// </summary>
+    public class HistoryItem
+    {
+        public DateTime Time { get; set; }
+        public bool Operate { get; set; }
+        public bool PTT { get; set; }
+        public Bands Band { get; set; }
+        public int Antenna { get; set; }
+        public decimal Power { get; set; }
+        public decimal SWR { get; set; }
+        public decimal Current { get; set; }
+        public decimal Voltage { get; set; }
+        public decimal VoltageAC { get; set; }
+        public decimal Temperature { get; set; }
+        public decimal HarmonicTemperature { get; set; }
+
+        public static HistoryItem Extract(DeviceStatus status)
+        {
+            return new HistoryItem
+            {
+                Time = DateTime.Now,
+                Operate = status.Operate,
+                PTT = status.PTTA,
+                Band = status.BandA,
+                Antenna = status.AntA,
+                Power = status.PeakPWR,
+                SWR = status.PeakSWR,
+                Current = status.Current,
+                Voltage = status.Voltage,
+                VoltageAC = status.VoltageAC,
+                Temperature = status.Temperature,
+                HarmonicTemperature = status.HarmonicTemperature
+            };
+        }
+
+        /// <summary>
+        /// Fields separated by ';', the time in round-trip form, numbers in invariant culture.
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Join(";", this.Time.ToString("o", CultureInfo.InvariantCulture), this.Operate, this.PTT, this.Band, this.Antenna,
+                this.Power.ToString(CultureInfo.InvariantCulture), this.SWR.ToString(CultureInfo.InvariantCulture),
+                this.Current.ToString(CultureInfo.InvariantCulture), this.Voltage.ToString(CultureInfo.InvariantCulture),
+                this.VoltageAC.ToString(CultureInfo.InvariantCulture), this.Temperature.ToString(CultureInfo.InvariantCulture),
+                this.HarmonicTemperature.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// Throws on a line that ToString did not write.
+        /// </summary>
+        public static HistoryItem Parse(string line)
+        {
+            var f = line.Split(';');
+            if (f.Length != 12)
+                throw new FormatException("Not a history line: " + line);
+
+            return new HistoryItem
+            {
+                Time = DateTime.Parse(f[0], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
+                Operate = bool.Parse(f[1]),
+                PTT = bool.Parse(f[2]),
+                Band = (Bands)Enum.Parse(typeof(Bands), f[3]),
+                Antenna = int.Parse(f[4], CultureInfo.InvariantCulture),
+                Power = decimal.Parse(f[5], CultureInfo.InvariantCulture),
+                SWR = decimal.Parse(f[6], CultureInfo.InvariantCulture),
+                Current = decimal.Parse(f[7], CultureInfo.InvariantCulture),
+                Voltage = decimal.Parse(f[8], CultureInfo.InvariantCulture),
+                VoltageAC = decimal.Parse(f[9], CultureInfo.InvariantCulture),
+                Temperature = decimal.Parse(f[10], CultureInfo.InvariantCulture),
+                HarmonicTemperature = decimal.Parse(f[11], CultureInfo.InvariantCulture)
+            };
+        }
+    }
+}
