@@ -47,11 +47,9 @@ namespace JalviRio.ZalveRex.PowerGenius.Classes
         /// </summary>
         public override string ToString()
         {
-            return string.Join(";", this.Time.ToString("o", CultureInfo.InvariantCulture), this.Operate, this.PTT, this.Band, this.Antenna,
-                this.Power.ToString(CultureInfo.InvariantCulture), this.SWR.ToString(CultureInfo.InvariantCulture),
-                this.Current.ToString(CultureInfo.InvariantCulture), this.Voltage.ToString(CultureInfo.InvariantCulture),
-                this.VoltageAC.ToString(CultureInfo.InvariantCulture), this.Temperature.ToString(CultureInfo.InvariantCulture),
-                this.HarmonicTemperature.ToString(CultureInfo.InvariantCulture));
+            return string.Format(CultureInfo.InvariantCulture, "{0:o};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10};{11}",
+                this.Time, this.Operate, this.PTT, this.Band, this.Antenna, this.Power, this.SWR, this.Current,
+                this.Voltage, this.VoltageAC, this.Temperature, this.HarmonicTemperature);
         }
 
         /// <summary>
@@ -62,6 +60,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Classes
             var f = line.Split(';');
             if (f.Length != 12)
                 throw new FormatException("Not a history line: " + line);
+            Func<int, decimal> number = i => decimal.Parse(f[i], CultureInfo.InvariantCulture);
 
             return new HistoryItem
             {
@@ -70,13 +69,13 @@ namespace JalviRio.ZalveRex.PowerGenius.Classes
                 PTT = bool.Parse(f[2]),
                 Band = (Bands)Enum.Parse(typeof(Bands), f[3]),
                 Antenna = int.Parse(f[4], CultureInfo.InvariantCulture),
-                Power = decimal.Parse(f[5], CultureInfo.InvariantCulture),
-                SWR = decimal.Parse(f[6], CultureInfo.InvariantCulture),
-                Current = decimal.Parse(f[7], CultureInfo.InvariantCulture),
-                Voltage = decimal.Parse(f[8], CultureInfo.InvariantCulture),
-                VoltageAC = decimal.Parse(f[9], CultureInfo.InvariantCulture),
-                Temperature = decimal.Parse(f[10], CultureInfo.InvariantCulture),
-                HarmonicTemperature = decimal.Parse(f[11], CultureInfo.InvariantCulture)
+                Power = number(5),
+                SWR = number(6),
+                Current = number(7),
+                Voltage = number(8),
+                VoltageAC = number(9),
+                Temperature = number(10),
+                HarmonicTemperature = number(11)
             };
         }
     }
