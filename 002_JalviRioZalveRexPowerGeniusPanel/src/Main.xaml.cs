@@ -52,9 +52,13 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
 
                 this.lstLocal.Items.Add(new ConnectItemLocal { DataContext = info });
 
-                // Connect at once to the unit given by -s or remembered from the last connection:
+                // Connect at once to the unit given by -s or remembered from the last connection,
+                // once per start: the device list that reopens later connects by hand only.
                 if (App.AutoConnect && !string.IsNullOrEmpty(App.SerialNumber) && info.SerialNumber == App.SerialNumber)
+                {
+                    App.SerialNumber = null;
                     this.Connect(info);
+                }
             }));
         }
 
