@@ -75,13 +75,12 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             this.layout.Controls.Add(this.gridAntennas);
             this.layout.SetColumnSpan(this.gridAntennas, 2);
 
-            // Save:
-            var btnSave = new Button { Text = "Save", Dock = DockStyle.Fill };
+            // Save, docked below the scrolling layout so it stays in view (added last, it is docked first):
+            var btnSave = new Button { Text = "Save", Dock = DockStyle.Bottom };
             btnSave.Click += BtnSave_Click;
-            this.layout.Controls.Add(btnSave);
-            this.layout.SetColumnSpan(btnSave, 2);
 
             this.Controls.Add(this.layout);
+            this.Controls.Add(btnSave);
         }
 
         private TextBox AddText(string label, string value)
