@@ -24,7 +24,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             AllowUserToDeleteRows = false,
             RowHeadersVisible = false,
             AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
-            Height = 280,
+            Height = 220,
             Dock = DockStyle.Fill
         };
         private readonly TextBox txtNickname, txtAddress, txtNetmask, txtGateway, txtAuthCode, txtCat1Radio, txtCat1Baud,
