@@ -56,6 +56,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Tests
                 Assert.Equal(new Version(1, 0, 0), info.Version);
                 Assert.Equal("127.0.0.1", info.Address);
                 Assert.Equal(9008, info.Port);
+                Assert.Equal("127.0.0.1:9008", info.AddressFull);
                 Assert.True(info.IsCompatable());
             }
         }
@@ -77,7 +78,12 @@ namespace JalviRio.ZalveRex.PowerGenius.Tests
         {
             using (var unit = StartUnit())
             {
-                var device = Connect(new Device("Unit", "127.0.0.1", unit.Port));
+                // A saved unit with no address fails to resolve; once it has one, Connect starts again.
+                var device = new Device("Unit", null, unit.Port);
+                device.Connect();
+                WaitFor(() => device.Status.Status == ConnectStatus.Reconnecting);
+                device.Address = "127.0.0.1";
+                Connect(device);
                 Assert.True(device.Connected);
                 Assert.Equal("Shack Amp", device.Name);
                 Assert.Equal("1234-5678", device.SerialNumber);

@@ -51,14 +51,14 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
                     {
                         UdpClient client = new UdpClient();
                         
-                        client.Client.ReceiveTimeout = 5000;
-                        // ReuseAddress lets the per-address loop bind 9008 again while another
-                        // socket may still hold the port.
-                        client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                        client.Client.Bind(new IPEndPoint(IPAddress.Any, 9008));
-
                         try
                         {
+                            client.Client.ReceiveTimeout = 5000;
+                            // ReuseAddress lets the per-address loop bind 9008 again while another
+                            // socket may still hold the port.
+                            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                            client.Client.Bind(new IPEndPoint(IPAddress.Any, 9008));
+
                             DateTime discoverStart = DateTime.Now;
                             // The loop ends after three seconds or on the first receive error,
                             // including the 5 second receive timeout, whichever comes first.
@@ -126,7 +126,8 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
         private TcpClient Client { get; set; }
         private System.IO.StreamReader Reader { get; set; }
         private BackgroundWorker Worker { get; set; }
-        private object Lock { get; set; }
+        // Created with the device, so a setter called before the worker starts has a lock to take.
+        private object Lock { get; set; } = new object();
 
         private int SequenceNumber { get; set; }
 
@@ -180,13 +181,20 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
 
         private void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Lock is created here on the worker thread, so a setter called before the worker
-            // starts finds it null and lock throws.
-            Lock = new object();
             var worker = (BackgroundWorker)sender;
             // Resolved once per worker run; the first address returned is used, and an address
-            // change needs Disconnect and Connect.
-            Endpoint = new IPEndPoint(Dns.GetHostAddresses(Address).FirstOrDefault(), Port);
+            // change needs Disconnect and Connect. An address that cannot be resolved ends the run,
+            // so Connect can start it again and Disconnect does not wait for it.
+            try
+            {
+                Endpoint = new IPEndPoint(Dns.GetHostAddresses(Address).FirstOrDefault(), Port);
+            }
+            catch (Exception ex)
+            {
+                Worker = null;
+                worker.ReportProgress(1, ex.Message);
+                return;
+            }
             while (!worker.CancellationPending)
             {
                 lock (Lock)
@@ -240,6 +248,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
                         catch (Exception ex)
                         {
                             Worker.ReportProgress(1, ex.Message);
+                            Client?.Close();
                             Client = null;
                             Thread.Sleep(500);
                             continue;
@@ -905,7 +914,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
 
                 // Spaces go to underscores, as LoadSetup reverses; an empty name falls back to a
                 // default nickname.
-                string nick = nickname.Replace(" ", "_").Trim();
+                string nick = nickname.Trim().Replace(" ", "_");
                 if (string.IsNullOrEmpty(nick))
                     nick = "PowerGeniusXL";
 

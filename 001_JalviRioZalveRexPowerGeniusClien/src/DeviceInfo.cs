@@ -19,7 +19,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
         public int Port { get; set; }
         public string AddressFull
         {
-            get { return string.Format("{0}", Address, Port); }
+            get { return string.Format("{0}:{1}", Address, Port); }
         }
         private DateTime Discovered { get; set; }
         /// <summary>
