@@ -30,15 +30,17 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
             if (status.PTTA)
             {
                 // PeakSWR is read as return loss in dB: SWR = (10^(RL/20)+1)/(10^(RL/20)-1). For
-                // example, 20 dB gives 11/9, about 1.2:1. At 0 dB the divisor is zero.
+                // example, 20 dB gives 11/9, about 1.2:1. At 0 dB the divisor is zero and SWR is
+                // infinite, so the bars stop at the end of the 352 px scale, 3.0:1.
                 var swr = (Math.Pow(10, (double)status.PeakSWR / 20) + 1) / (Math.Pow(10, (double)status.PeakSWR / 20) - 1);
                 swrText.Content = $"{swr:N1}:1";
+                swr = Math.Min(swr, 3.0);
                 // Each colour covers one half-step of SWR, about 88 px (176 per 1.0), starting at
                 // its XAML margin: green at 1.0, yellow at 1.5, orange at 2.0, red at 2.5.
                 var greenW = ((double)swr - 1) * 176;
-                var yellowW = ((double)swr - 1.5) * 174;
+                var yellowW = ((double)swr - 1.5) * 176;
                 var orangeW = ((double)swr - 2.0) * 176;
-                var redW = ((double)swr - 2.5) * 174;
+                var redW = ((double)swr - 2.5) * 176;
 
                 peakGreen.Width = greenW;
                 peakYellow.Width = swr > 1.5 ? yellowW : 0;

@@ -56,7 +56,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
             bool ptt = false;
             Bands band = Bands.Band_None;
             string bias = null;
-            string biasMode = null;
+            string biasMode = "AUTO";
             string biasTemp = null;
             // "NULL" is the no-source value; a null BandSourceA from status skips the noSource
             // label but still shows an empty name.
