@@ -354,11 +354,11 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
         private void SendMessage(byte cmd, byte[] data)
         {
             var msg = new byte[128];
-            msg[0] = (byte)0xFE;
-            msg[1] = (byte)cmd;
+            msg[0] = 0xFE;
+            msg[1] = cmd;
             if (data != null)
                 Array.Copy(data, 0, msg, 2, data.Length);
-            msg[127] = (byte)0xEF;
+            msg[127] = 0xEF;
 
             if (Client != null && Client.Connected)
                 Client.Client.Send(msg);

@@ -18,10 +18,8 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
         private void ConnectItem_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            if (this.DataContext is DeviceInfo)
+            if (this.DataContext is DeviceInfo d)
             {
-                var d = this.DataContext as DeviceInfo;
-
                 // Incompatible devices show the upgrade marker and a translucent red background.
                 this.upgrade.Visibility = !d.IsCompatable() ? System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
                 if (!d.IsCompatable())

@@ -44,7 +44,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
                 var p = peakPowerW * (device?.Voltage == "120" ? 0.352 : 0.176);
                 // This is capped at 345, not 352, so the 3 px peak line stays within the scale.
                 if (p > 345) p = 345;
-                peakLine.Margin = new Thickness((double)p + 117, 14, 0, 0);
+                peakLine.Margin = new Thickness(p + 117, 14, 0, 0);
 
                 // The colour thresholds follow the gradient stops: about 0.5 and 0.75 of 352 px.
                 if (p < 175) peakLine.Background = (SolidColorBrush)new BrushConverter().ConvertFromString("#FF009CD4");

@@ -37,10 +37,10 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
                 swr = Math.Min(swr, 3.0);
                 // Each colour covers one half-step of SWR, about 88 px (176 per 1.0), starting at
                 // its XAML margin: green at 1.0, yellow at 1.5, orange at 2.0, red at 2.5.
-                var greenW = ((double)swr - 1) * 176;
-                var yellowW = ((double)swr - 1.5) * 176;
-                var orangeW = ((double)swr - 2.0) * 176;
-                var redW = ((double)swr - 2.5) * 176;
+                var greenW = (swr - 1) * 176;
+                var yellowW = (swr - 1.5) * 176;
+                var orangeW = (swr - 2.0) * 176;
+                var redW = (swr - 2.5) * 176;
 
                 peakGreen.Width = greenW;
                 peakYellow.Width = swr > 1.5 ? yellowW : 0;
