@@ -573,7 +573,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
                 try
                 {
                     SendMessage("setup bias" + port + "=" + mode);
-                    var rx = ReceiveMessage();
+                    ReceiveMessage();
                 }
                 catch { }
             }
@@ -586,7 +586,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
                 try
                 {
                     SendMessage("setup band" + port + "=" + ((int)band).ToString());
-                    var rx = ReceiveMessage();
+                    ReceiveMessage();
                 }
                 catch { }
             }
@@ -599,7 +599,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
                 try
                 {
                     SendMessage("setup bsrc" + port + "=" + source);
-                    var rx = ReceiveMessage();
+                    ReceiveMessage();
                 }
                 catch { }
             }
@@ -958,10 +958,9 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
             lock (Lock)
             {
                 Dictionary<string, string> values = new Dictionary<string, string>();
-                values.Clear();
                 values.Add("fanmode", fanmode ?? "STANDARD");
                 SendMessage("setup", values);
-                var rx = ReceiveMessage();
+                ReceiveMessage();
                 // The local value stays null when null is passed, even though STANDARD was sent.
                 Config.FanMode = fanmode;
             }
@@ -977,11 +976,10 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
             {
                 var endpoint = ((IPEndPoint)Client.Client.LocalEndPoint);
                 Dictionary<string, string> values = new Dictionary<string, string>();
-                values.Clear();
                 values.Add("address", endpoint.Address.ToString());
                 values.Add("port", port.ToString());
                 SendMessage("snapshot", values);
-                ResponseData rd = ReceiveMessage();
+                ReceiveMessage();
                 return ((IPEndPoint)Client.Client.RemoteEndPoint).Address;
             }
         }

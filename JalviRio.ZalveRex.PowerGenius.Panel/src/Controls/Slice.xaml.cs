@@ -141,7 +141,6 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
         private void BsrcMenu_Opened(object sender, RoutedEventArgs e)
         {
-            string code = this.Tag as string;
             // Reads the A fields whatever the Tag is, and needs UpdateStatus to have set Status
             // first.
             string source = this.Status.BandSourceA;
@@ -167,7 +166,6 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
         {
             if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
             {
-                string code = this.Tag as string;
                 string srcMode = this.Status.BandSourceA;
 
                 // The band can only be picked by hand in MANUAL source mode.
@@ -177,7 +175,6 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
         private void BandMenu_Opened(object sender, RoutedEventArgs e)
         {
-            string code = this.Tag as string;
             Bands band = this.Status.BandA;
 
             foreach (MenuItem m in bandMenu.Items)
@@ -194,7 +191,6 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
         private void BandGrid_ContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
         {
-            string code = this.Tag as string;
             string srcMode = this.Status.BandSourceA;
 
             // Handling the event cancels the right-click menu in any mode but MANUAL.

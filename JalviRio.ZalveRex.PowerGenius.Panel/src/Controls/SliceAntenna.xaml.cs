@@ -59,7 +59,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel.Controls
 
         private void Grid_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
         {
-            var a = int.Parse(((Label)sender).Tag.ToString());
+
         }
     }
 }
