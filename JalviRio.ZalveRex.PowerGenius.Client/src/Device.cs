@@ -202,7 +202,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
                     // Handshake order: banner (V line sets Version and AuthRequired), optional
                     // auth, then interface, version and full config. Any exception drops the
                     // client and retries after 500 ms.
-                    if (Client == null || ((Client != null) && !Client.Connected))
+                    if (Client == null || !Client.Connected)
                     {
                         if (Client != null)
                         {
@@ -997,10 +997,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Client
             while (Worker != null) { }
             try
             {
-                try {
-                    this.Client.Close();
-                }
-                catch { }
+                this.Client.Close();
             }
             catch { }
         }
