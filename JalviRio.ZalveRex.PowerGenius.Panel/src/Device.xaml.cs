@@ -188,7 +188,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
 
 
         // Configure:
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void MenuConfigure_Click(object sender, RoutedEventArgs e)
         {
             // Setup and config are loaded fresh before the dialog opens, and only while connected.
             if (this.CurrentDevice.Status.Status == ConnectStatus.Connected)
@@ -205,7 +205,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             }
         }
         // History:
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void BtnHistory_Click(object sender, RoutedEventArgs e)
         {
             bool TopMost = this.Topmost;
             this.Topmost = false;
@@ -221,21 +221,21 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
 
 
         // Operate:
-        private void Border_MouseDown(object sender, MouseButtonEventArgs e)
+        private void Operate_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // Switching on requires a live connection, while switching off does not check the
             // connection state.
             if (e.ChangedButton == MouseButton.Left && e.ClickCount == 1 && this.CurrentDevice.Status.Status == ConnectStatus.Connected)
                 this.CurrentDevice.SetOperate(true);
         }
-        private void Border_MouseDown_1(object sender, MouseButtonEventArgs e)
+        private void Standby_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ChangedButton == MouseButton.Left && e.ClickCount == 1)
                 this.CurrentDevice.SetOperate(false);
         }
 
         // Upgrade Firmware:
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void MenuUpgrade_Click(object sender, RoutedEventArgs e)
         {
             bool TopMost = this.Topmost;
             this.Topmost = false;
@@ -254,7 +254,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
         }
 
         // Toggle Always on Top:
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void MenuTopmost_Click(object sender, RoutedEventArgs e)
         {
             this.Topmost = !this.Topmost;
         }
@@ -270,7 +270,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
         }
 
         // Open About:
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void BtnAbout_Click(object sender, RoutedEventArgs e)
         {
             bool TopMost = this.Topmost;
             this.Topmost = false;

@@ -44,7 +44,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
         }
 
         // OK:
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void Button_OK(object sender, RoutedEventArgs e)
         {
             this.Device.Code = txtPassword.Password;
             // Setting DialogResult closes the dialog and returns true to the caller of ShowDialog.
