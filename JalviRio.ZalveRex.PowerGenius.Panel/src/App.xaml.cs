@@ -35,7 +35,7 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
             }
         }
         // Application mutex:
-        internal static Mutex M { get; set; }
+        internal static Mutex ApplicationMutex { get; set; }
 
         // Command-line bindings:
         internal static int? PollRate { get; set; }
@@ -63,8 +63,8 @@ namespace JalviRio.ZalveRex.PowerGenius.Panel
 
             // Opens the named mutex if another instance created it, and otherwise creates and owns
             // it.
-            try { M = Mutex.OpenExisting("PowerGeniusDesktop"); }
-            catch { M = new Mutex(true, "PowerGeniusDesktop"); }
+            try { ApplicationMutex = Mutex.OpenExisting("PowerGeniusDesktop"); }
+            catch { ApplicationMutex = new Mutex(true, "PowerGeniusDesktop"); }
 
             #endregion
 

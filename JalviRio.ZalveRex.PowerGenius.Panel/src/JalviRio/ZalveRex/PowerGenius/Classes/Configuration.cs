@@ -19,11 +19,11 @@ namespace JalviRio.ZalveRex.PowerGenius.Classes
 
             try
             {
-                XmlSerializer x = new XmlSerializer(typeof(Configuration));
+                XmlSerializer serializer = new XmlSerializer(typeof(Configuration));
 
                 sr = new StreamReader(fileName);
 
-                var config = (Configuration)x.Deserialize(sr);
+                var config = (Configuration)serializer.Deserialize(sr);
 
                 config.FileName = fileName;
                 sr.Close();
@@ -58,14 +58,14 @@ namespace JalviRio.ZalveRex.PowerGenius.Classes
             // already exists.
             Directory.CreateDirectory(dir);
 
-            XmlSerializer x = new XmlSerializer(typeof(Configuration));
+            XmlSerializer serializer = new XmlSerializer(typeof(Configuration));
 
             // Overwrites the whole file; an exception in Serialize leaves the writer unclosed.
-            TextWriter v = new StreamWriter(fileName);
+            TextWriter writer = new StreamWriter(fileName);
 
-            x.Serialize(v, this);
+            serializer.Serialize(writer, this);
 
-            v.Close();
+            writer.Close();
         }
 
         [XmlIgnore]
